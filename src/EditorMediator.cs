@@ -24,18 +24,12 @@ using DevExpress.XtraPrinting;
 using torbetra.Common.Control;
 using System.Reflection;
 using System.Xml.Schema;
-using torbetra.Common.Mediator.ReportFileNaming;
 using torbetra.Common.Validator;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 using System.Xml.Linq;
-using torbetra.Common.Mediator.Control;
 using torbetra.ElectroSignature;
-using torbetra.Common.View.XTDD;
 using torbetra.Common.Properties;
-using torbetra.Common.PicInPic;
-using DevExpress.XtraBars.Ribbon.Drawing;
-using DevExpress.Utils;
 using System.Security.Cryptography.Pkcs;
 
 namespace torbetra.Common.Mediator

@@ -1,0 +1,134 @@
+using System.Drawing;
+using System.Windows.Forms;
+using torbetra.Common.ControlModel;
+using torbetra.Common.View;
+
+namespace torbetra.Common.Control
+{
+    public delegate void OnStatusPageManagerDelegate(object sender, string Status);
+
+    // Строит редакторы страницы: подпись и поле ввода для SimpleEdit, таблица для Grid,
+    // группа для MetaConrol и MetaGrid. Редакторы хранятся в самой странице.
+    public class PageManager
+    {
+        readonly IEditorWindow window;
+        Report report;
+
+        public PageManager(IEditorWindow window)
+        {
+            this.window = window;
+        }
+
+        public event OnStatusPageManagerDelegate OnStatus;
+
+        // Забывает отчёт, для которого строились страницы
+        public void ReInit()
+        {
+            report = null;
+        }
+
+        public void GeneratePage(Page page)
+        {
+            if (page.EditorPanel != null) return;
+            if (report == null)
+            {
+                Page top = page;
+                while (top.ParentPage != null) top = top.ParentPage;
+                report = top as Report;
+            }
+            FlowLayoutPanel panel = NewFlow();
+            panel.Dock = DockStyle.Fill;
+            panel.AutoScroll = true;
+            panel.Controls.Add(new Label { Text = page.Caption, AutoSize = true, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) });
+            AddEditors(panel, page);
+            page.EditorPanel = panel;
+            if (OnStatus != null) OnStatus(this, "Создана страница: " + page.Caption);
+        }
+
+        static FlowLayoutPanel NewFlow()
+        {
+            return new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true };
+        }
+
+        void AddEditors(System.Windows.Forms.Control parent, BaseControl owner)
+        {
+            foreach (BaseControl bc in owner.Children)
+            {
+                if (bc is Page || bc is GridAddedPage) continue;
+                string caption = bc.IsMandatoryToFill ? bc.Caption + " *" : bc.Caption;
+                if (bc is SimpleEdit)
+                {
+                    parent.Controls.Add(new Label { Text = caption, AutoSize = true, Margin = new Padding(3, 8, 3, 0) });
+                    TextBox box = new TextBox { Text = bc.Text, Tag = bc, Width = 400 };
+                    box.TextChanged += (s, e) =>
+                    {
+                        bc.EditValue = box.Text;
+                        if (report != null) report.ReportChange = true;
+                    };
+                    parent.Controls.Add(box);
+                }
+                else if (bc is BaseGrid)
+                {
+                    parent.Controls.Add(new Label { Text = caption, AutoSize = true, Margin = new Padding(3, 8, 3, 0) });
+                    parent.Controls.Add(NewGrid(bc as BaseGrid));
+                }
+                else
+                {
+                    GroupBox group = new GroupBox { Text = caption, AutoSize = true, Padding = new Padding(6, 16, 6, 6) };
+                    FlowLayoutPanel inner = NewFlow();
+                    inner.Dock = DockStyle.Fill;
+                    AddEditors(inner, bc);
+                    group.Controls.Add(inner);
+                    parent.Controls.Add(group);
+                }
+            }
+        }
+
+        DataGridView NewGrid(BaseGrid grid)
+        {
+            DataGridView view = new DataGridView
+            {
+                AutoGenerateColumns = false,
+                AllowUserToAddRows = grid is GridAddedRow,
+                AllowUserToDeleteRows = grid is GridAddedRow,
+                Width = 700,
+                Height = 160,
+                RowHeadersWidth = grid is Grid ? 160 : 40
+            };
+            foreach (SimpleEdit column in grid.Columns)
+            {
+                view.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = column.Name, Name = column.Name, HeaderText = column.Caption, Width = 160 });
+            }
+            view.DataSource = grid.Data;
+            // Подписи постоянных строк
+            view.DataBindingComplete += (s, e) =>
+            {
+                for (int i = 0; i < view.Rows.Count && i < grid.Rows.Count; i++) view.Rows[i].HeaderCell.Value = grid.Rows[i].Caption;
+            };
+            grid.Data.RowChanged += (s, e) => { if (report != null) report.ReportChange = true; };
+            grid.Data.RowDeleted += (s, e) => { if (report != null) report.ReportChange = true; };
+            return view;
+        }
+
+        // Показывает текущие значения модели
+        public void RefreshPage(Page page)
+        {
+            if (page.EditorPanel != null) Refresh(page.EditorPanel);
+        }
+
+        static void Refresh(System.Windows.Forms.Control parent)
+        {
+            foreach (System.Windows.Forms.Control control in parent.Controls)
+            {
+                if (control.Tag is SimpleEdit) control.Text = (control.Tag as SimpleEdit).Text;
+                Refresh(control);
+            }
+        }
+
+        // Редакторы страницы удаляются и будут построены заново при показе
+        public void DisposePage(Page page)
+        {
+            page.Remove();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace torbetra.Common.View.Dialog
+{
+    public class Organization : Form
+    {
+    }
+}
