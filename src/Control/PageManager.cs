@@ -1,3 +1,4 @@
+using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 using torbetra.Common.ControlModel;
@@ -74,9 +75,9 @@ namespace torbetra.Common.Control
                 }
                 else
                 {
-                    GroupBox group = new GroupBox { Text = caption, AutoSize = true, Padding = new Padding(6, 16, 6, 6) };
+                    GroupBox group = new GroupBox { Text = caption, AutoSize = true };
                     FlowLayoutPanel inner = NewFlow();
-                    inner.Dock = DockStyle.Fill;
+                    inner.Location = new Point(6, 18);
                     AddEditors(inner, bc);
                     group.Controls.Add(inner);
                     parent.Controls.Add(group);
@@ -84,30 +85,46 @@ namespace torbetra.Common.Control
             }
         }
 
+        // Таблица заполняется из Data, правки пользователя записываются в Data
         DataGridView NewGrid(BaseGrid grid)
         {
             DataGridView view = new DataGridView
             {
-                AutoGenerateColumns = false,
                 AllowUserToAddRows = grid is GridAddedRow,
                 AllowUserToDeleteRows = grid is GridAddedRow,
                 Width = 700,
                 Height = 160,
-                RowHeadersWidth = grid is Grid ? 160 : 40
+                RowHeadersWidth = grid is Grid ? 160 : 40,
+                Tag = grid
             };
-            foreach (SimpleEdit column in grid.Columns)
+            foreach (SimpleEdit column in grid.Columns) view.Columns.Add(column.Name, column.Caption);
+            Fill(view, grid);
+            view.CellValueChanged += (s, e) =>
             {
-                view.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = column.Name, Name = column.Name, HeaderText = column.Caption, Width = 160 });
-            }
-            view.DataSource = grid.Data;
-            // Подписи постоянных строк
-            view.DataBindingComplete += (s, e) =>
-            {
-                for (int i = 0; i < view.Rows.Count && i < grid.Rows.Count; i++) view.Rows[i].HeaderCell.Value = grid.Rows[i].Caption;
+                if (e.RowIndex < 0) return;
+                DataRow[] rows = grid.Data.Select();
+                DataRow row = e.RowIndex < rows.Length ? rows[e.RowIndex] : grid.Data.Rows.Add();
+                row[e.ColumnIndex] = view.Rows[e.RowIndex].Cells[e.ColumnIndex].Value ?? "";
+                if (report != null) report.ReportChange = true;
             };
-            grid.Data.RowChanged += (s, e) => { if (report != null) report.ReportChange = true; };
-            grid.Data.RowDeleted += (s, e) => { if (report != null) report.ReportChange = true; };
+            view.UserDeletingRow += (s, e) =>
+            {
+                DataRow[] rows = grid.Data.Select();
+                if (e.Row.Index < rows.Length) rows[e.Row.Index].Delete();
+                if (report != null) report.ReportChange = true;
+            };
             return view;
+        }
+
+        static void Fill(DataGridView view, BaseGrid grid)
+        {
+            view.Rows.Clear();
+            DataRow[] rows = grid.Data.Select();
+            for (int i = 0; i < rows.Length; i++)
+            {
+                view.Rows.Add(rows[i].ItemArray);
+                if (grid is Grid && i < grid.Rows.Count) view.Rows[i].HeaderCell.Value = grid.Rows[i].Caption;
+            }
         }
 
         // Показывает текущие значения модели
@@ -121,6 +138,7 @@ namespace torbetra.Common.Control
             foreach (System.Windows.Forms.Control control in parent.Controls)
             {
                 if (control.Tag is SimpleEdit) control.Text = (control.Tag as SimpleEdit).Text;
+                if (control.Tag is BaseGrid) Fill(control as DataGridView, control.Tag as BaseGrid);
                 Refresh(control);
             }
         }

@@ -20,7 +20,7 @@ namespace torbetra.Common.ControlModel
         [XmlAttribute]
         public string Name { get; set; }
 
-        [XmlAttribute]
+        [XmlAttribute, DefaultValue("")]
         public string Caption { get; set; }
 
         [XmlAttribute, DefaultValue(false)]
@@ -57,7 +57,7 @@ namespace torbetra.Common.ControlModel
             EditValue = "";
         }
 
-        [XmlAttribute("Value")]
+        [XmlAttribute("Value"), DefaultValue("")]
         public string Value
         {
             get { return Text; }
