@@ -2,6 +2,9 @@ using torbetra.Common.Mediator;
 using torbetra.Common.View;
 using Xunit;
 
+// Windows Forms и libgdiplus под Mono не рассчитаны на параллельные тесты
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Editor.Tests
 {
     public class StartTests
