@@ -90,6 +90,9 @@ namespace torbetra.Common.Mediator
             win.SaveConvertedTableOTKAZ += new EventHandler(v_SaveConvertedTableOTKAZ);
             win.ConvertPacket += new EventHandler(v_ConvertPacket);
             win.SaveCheckProtocol += new EventHandler(v_SaveCheckProtocol);
+            win.MakeArchive += new EventHandler(v_MakeArchive);
+            win.Encode += new EventHandler(v_Encode);
+            win.Help += new EventHandler(v_HelpForm);
             //
             Report = report;
             //
@@ -811,7 +814,7 @@ namespace torbetra.Common.Mediator
                     MessageBox.Show("Файлы с подобным расширением прикреплять не разрешается\n" + ofd.FileName, "Прикрепление файлов к отчету", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
-                String newFileName = ofd.FileName.Remove(0, ofd.FileName.LastIndexOf(@"\") + 1);
+                String newFileName = Path.GetFileName(ofd.FileName);
                 // Attachment names longer than 100 characters are refused.
                 if (newFileName.Length > 100)
                 {

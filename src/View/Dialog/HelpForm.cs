@@ -10,7 +10,7 @@ namespace torbetra.Common.View.Dialog
             Text = "Справка";
             Size = new Size(600, 450);
             StartPosition = FormStartPosition.CenterParent;
-            Controls.Add(new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = string.Join("\r\n", new[] {
+            Controls.Add(new Label { Dock = DockStyle.Fill, Padding = new Padding(8), Text = string.Join("\n", new[] {
                 "Файл: новый отчёт по модели формы, открыть и сохранить отчёт (.xtdd),",
                 "сохранить и загрузить раздел (текущую страницу), таблицы страницы в CSV и из CSV,",
                 "прикрепить файл (список файлов - над страницей; правая кнопка: открыть, сохранить, удалить).",
