@@ -40,7 +40,7 @@ namespace torbetra.ElectroSignature
             {
                 foreach (KeyValuePair<string, byte[]> entry in entries)
                 {
-                    zip.PutNextEntry(new ZipEntry(entry.Key));
+                    zip.PutNextEntry(new ZipEntry(entry.Key) { Size = entry.Value.Length });
                     zip.Write(entry.Value, 0, entry.Value.Length);
                 }
             }

@@ -13,7 +13,7 @@ namespace torbetra.Common.View.Dialog
     // Преобразование подписанного пакета обратно в отчёт .xtdd после проверки подписей
     public class ConvertPacket : Form
     {
-        readonly TextBox info = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, Text = "Выберите подписанный пакет (.zip)." };
+        readonly TextBox info = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, TabStop = false, Text = "Выберите подписанный пакет (.zip)." };
         readonly Button save = new Button { Text = "Сохранить отчёт...", Dock = DockStyle.Right, Width = 140, Enabled = false };
         string name;
         byte[] data;
@@ -22,7 +22,7 @@ namespace torbetra.Common.View.Dialog
         {
             Text = "Преобразование пакета в отчёт";
             Size = new Size(600, 220);
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             Button open = new Button { Text = "Выбрать пакет...", Dock = DockStyle.Right, Width = 140 };
             Button close = new Button { Text = "Закрыть", DialogResult = DialogResult.Cancel, Dock = DockStyle.Right };
             Panel buttons = new Panel { Dock = DockStyle.Bottom, Height = 30 };
@@ -50,8 +50,8 @@ namespace torbetra.Common.View.Dialog
             }
             catch (Exception ex)
             {
-                info.Text = String.Format("Пакет: {0}\r\nПакет не прошёл проверку подписи.", dialog.FileName);
-                MessageBox.Show(this, String.Format("Пакет не прошёл проверку подписи: {0}", ex.Message), "Преобразование пакета", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                info.Text = String.Format("Пакет: {0}\r\nПакет не прошёл проверку и не может быть преобразован.", dialog.FileName);
+                MessageBox.Show(this, String.Format("Пакет не прошёл проверку: {0}", ex.Message), "Преобразование пакета", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
