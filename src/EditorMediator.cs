@@ -1714,11 +1714,11 @@ namespace torbetra.Common.Mediator
             if (XMLFilePath.ToUpper().EndsWith(@".XML") == false)
             {//файл присланный пользователем не соответствует формату
                 // A file without an .xml extension is not parsed. A single error row with
-                // description code 1 is recorded instead, and the import returns normally.
+                // error number 1 and its text is recorded instead, and the import returns normally.
                 DataTable dt = listDataTable["Таблица_Ошибка"];
                 DataRow dr = dt.NewRow();
-                dr["Кол1_Ошибка"] = string.Format(@"Неверный формат входного файла");
-                dr["Кол2_ОписаниеОшибки"] = 1;
+                dr["Кол1_Ошибка"] = 1;
+                dr["Кол2_ОписаниеОшибки"] = string.Format(@"Неверный формат входного файла");
                 dt.Rows.Add(dr);
                 dt.AcceptChanges();
                 return;
@@ -1759,11 +1759,11 @@ namespace torbetra.Common.Mediator
                         foreach (XmlSchemaException schema_error in errors)
                         {
                             DataRow dr_error = dt_errors.NewRow();
-                            // Each schema error becomes one row that holds its location, with
-                            // description code 5. The XmlException then stops the import and
-                            // leaves these rows visible.
-                            dr_error["Кол1_Ошибка"] = string.Format("строка {0} - позиция {1}", schema_error.LineNumber, schema_error.LinePosition);
-                            dr_error["Кол2_ОписаниеОшибки"] = 5;
+                            // Each schema error becomes one row with error number 5 and its
+                            // location as the description. The XmlException then stops the import
+                            // and leaves these rows visible.
+                            dr_error["Кол1_Ошибка"] = 5;
+                            dr_error["Кол2_ОписаниеОшибки"] = string.Format("строка {0} - позиция {1}", schema_error.LineNumber, schema_error.LinePosition);
                             dt_errors.Rows.Add(dr_error);
                             dt_errors.AcceptChanges();
                         }
