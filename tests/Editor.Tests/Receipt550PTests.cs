@@ -11,9 +11,6 @@ using torbetra.Common.Serializer;
 using torbetra.Common.View;
 using Xunit;
 
-// Окна в параллельных потоках роняют libgdiplus (fontconfig) под Mono: тесты идут по одному
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Editor.Tests
 {
     public class Receipt550PTests
@@ -35,6 +32,7 @@ namespace Editor.Tests
         // Форма уведомления из модели и сообщение банка с записями 1..3 в свежей папке
         static EditorMediator Open(EditorView view, string date, out string message)
         {
+            torbetra.Utils.Utils.dctWorkbook.Clear();
             EditorMediator mediator = new EditorMediator(view, null, "");
             string models = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models");
             Call(mediator, "LoadFile", Path.Combine(models, "УведомлениеОПринятииНепринятииЭС.xml"));
