@@ -48,7 +48,7 @@ namespace torbetra.Common.Properties
         }
 
         // Адрес списка моделей форм на сервере
-        [UserScopedSetting, DefaultSettingValue("http://localhost:8095/models/")]
+        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:8095/models/")]
         public string ModelsUrl
         {
             get { return (string)this["ModelsUrl"]; }
@@ -56,7 +56,7 @@ namespace torbetra.Common.Properties
         }
 
         // Адрес приёма пакетов на сервере
-        [UserScopedSetting, DefaultSettingValue("http://localhost:8095/packets/")]
+        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:8095/packets/")]
         public string SubmitUrl
         {
             get { return (string)this["SubmitUrl"]; }
