@@ -12,6 +12,15 @@ namespace torbetra.Common.Properties
             get { return defaultInstance; }
         }
 
+        // Mono записывает значения по умолчанию пустыми, и после перезапуска они читаются как "":
+        // перед сохранением все значения задаются явно
+        public override void Save()
+        {
+            foreach (SettingsProperty property in Properties)
+                this[property.Name] = this[property.Name];
+            base.Save();
+        }
+
         [UserScopedSetting, DefaultSettingValue("")]
         public string INNOR
         {
