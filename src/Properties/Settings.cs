@@ -12,6 +12,15 @@ namespace torbetra.Common.Properties
             get { return defaultInstance; }
         }
 
+        // Mono записывает значения по умолчанию пустыми, и после перезапуска они читаются как "":
+        // перед сохранением все значения задаются явно
+        public override void Save()
+        {
+            foreach (SettingsProperty property in Properties)
+                this[property.Name] = this[property.Name];
+            base.Save();
+        }
+
         [UserScopedSetting, DefaultSettingValue("")]
         public string INNOR
         {
@@ -48,7 +57,7 @@ namespace torbetra.Common.Properties
         }
 
         // Адрес списка моделей форм на сервере
-        [UserScopedSetting, DefaultSettingValue("http://localhost:8095/models/")]
+        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:8095/models/")]
         public string ModelsUrl
         {
             get { return (string)this["ModelsUrl"]; }
@@ -56,7 +65,7 @@ namespace torbetra.Common.Properties
         }
 
         // Адрес приёма пакетов на сервере
-        [UserScopedSetting, DefaultSettingValue("http://localhost:8095/packets/")]
+        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:8095/packets/")]
         public string SubmitUrl
         {
             get { return (string)this["SubmitUrl"]; }
