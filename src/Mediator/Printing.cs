@@ -69,8 +69,7 @@ namespace torbetra.Common.Mediator
             StringBuilder text = new StringBuilder();
             ReportUtils.DoAction(new List<BaseControl> { mediator.Report }, (x) => AppendControl(text, x));
             CompositeLink link = new CompositeLink(ps);
-            link.PaperKind = System.Drawing.Printing.PaperKind.A4;
-            link.Links.Add(new TextLink(text.ToString(), "Courier New", 10f));
+            link.Links.Add(new TextLink(text.ToString().Trim(), "Courier New", 10f));
             link.CreateDocument();
             return link;
         }

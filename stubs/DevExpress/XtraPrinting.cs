@@ -30,7 +30,7 @@ namespace DevExpress.XtraPrinting
         // Страницы документа: ссылка (её шрифт) и строки страницы
         internal List<KeyValuePair<Link, List<string>>> Pages = new List<KeyValuePair<Link, List<string>>>();
         internal List<Link> Links = new List<Link>();
-        // Размер страницы в пунктах (A4)
+        // Размер страницы в пунктах: всегда A4 (другого формата редактор не задаёт), PaperKind не читается
         internal SizeF PageSize;
 
         // Раскладывает ссылки по страницам; каждая ссылка начинается с новой страницы
@@ -48,10 +48,13 @@ namespace DevExpress.XtraPrinting
                 foreach (string line in link.Lines)
                 {
                     string rest = line;
+                    // Длинная строка переносится по последнему пробелу, а без пробела - по ширине
                     do
                     {
-                        lines.Add(rest.Substring(0, Math.Min(perLine, rest.Length)));
-                        rest = rest.Substring(Math.Min(perLine, rest.Length));
+                        int cut = Math.Min(perLine, rest.Length);
+                        if (cut < rest.Length && rest.LastIndexOf(' ', cut) > 0) cut = rest.LastIndexOf(' ', cut) + 1;
+                        lines.Add(rest.Substring(0, cut));
+                        rest = rest.Substring(cut);
                     }
                     while (rest.Length > 0);
                 }

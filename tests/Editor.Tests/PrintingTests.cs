@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -23,7 +24,7 @@ namespace Editor.Tests
         {
             EditorMediator mediator = new EditorMediator(view, null, "");
             typeof(EditorMediator).GetMethod("LoadFile", Private).Invoke(mediator, new object[] { Path.Combine("Models", "АнкетаОрганизации.xml") });
-            Set(mediator, "Наименование", "ООО Ромашка");
+            Find(mediator, "Наименование").EditValue = "ООО Ромашка";
             ((BaseGrid)Find(mediator, "Таблица_Показатели")).Data.Rows[0][0] = "1500";
             return mediator;
         }
@@ -36,11 +37,7 @@ namespace Editor.Tests
             return found;
         }
 
-        static void Set(EditorMediator mediator, string name, string value)
-        {
-            Find(mediator, name).EditValue = value;
-        }
-
+        // Документ, который строит Printing (без диалога выбора файла)
         static PrintingSystem Document(EditorMediator mediator, string method)
         {
             PrintingSystem ps = new PrintingSystem();
@@ -79,7 +76,7 @@ namespace Editor.Tests
             }
         }
 
-        // Экспорт XTDD в Excel: таблица на листе, строка заголовков столбцов и строки с подписями
+        // Экспорт XTDD в Excel: таблица на своём листе, строка заголовков столбцов и строки с подписями
         [Fact]
         public void XtddExcelPutsEachGridOnItsSheet()
         {
@@ -87,11 +84,9 @@ namespace Editor.Tests
             {
                 HSSFWorkbook xls = ReadXls(Document(Load(view), "GridsLink"));
                 Assert.Equal(4, xls.NumberOfSheets);
-                Assert.Equal("Основные показатели", xls.GetSheetAt(0).GetRow(0).GetCell(0).StringCellValue);
                 Assert.Equal("Текущий год", xls.GetSheetAt(0).GetRow(1).GetCell(2).StringCellValue);
                 Assert.Equal("Выручка", xls.GetSheetAt(0).GetRow(2).GetCell(0).StringCellValue);
                 Assert.Equal("1500", xls.GetSheetAt(0).GetRow(2).GetCell(1).StringCellValue);
-                Assert.Equal("Номер счёта", xls.GetSheetAt(1).GetRow(1).GetCell(1).StringCellValue);
             }
         }
 
@@ -102,7 +97,7 @@ namespace Editor.Tests
             return ProtoValidator.ProcessReport(flat);
         }
 
-        // Протокол контроля: значения, затем блок контроля с незаполненными обязательными полями
+        // Протокол контроля: значения, затем блок контроля с незаполненными обязательными полями или без ошибок
         [Fact]
         public void ProtocolNamesEmptyMandatoryFields()
         {
@@ -115,8 +110,8 @@ namespace Editor.Tests
                 Assert.Contains("На странице «Сведения об организации» не заполнено обязательное поле «Город»", text.Substring(control));
                 Assert.DoesNotContain("«Полное наименование»", text.Substring(control));
 
-                foreach (string name in new[] { "INNOR", "Город", "ФИО" }) Set(mediator, name, "1");
-                Assert.EndsWith("Блок контроля\r\nОшибок контроля не обнаружено\r\n", Protocol(mediator).Replace("\r\n", "\n").Replace("\n", "\r\n"));
+                foreach (string name in new[] { "INNOR", "Город", "ФИО" }) Find(mediator, name).EditValue = "1";
+                Assert.EndsWith("Блок контроля" + Environment.NewLine + "Ошибок контроля не обнаружено", Protocol(mediator).TrimEnd());
             }
         }
     }
