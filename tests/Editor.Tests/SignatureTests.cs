@@ -1,10 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Ionic.Zip;
+using torbetra.Common.Mediator;
 using torbetra.Common.View.Dialog;
 using torbetra.ElectroSignature;
 using Xunit;
@@ -78,6 +83,20 @@ namespace Editor.Tests
             }
             string name, signers;
             Assert.Throws<CryptographicException>(() => ConvertPacket.Check(ms.ToArray(), out name, out signers));
+        }
+    
+        // Шифрование пакета (v_Encode): конверт CMS на сертификат получателя, который его расшифровывает
+        [Fact]
+        public void EncryptedPacketOpensWithRecipientKey()
+        {
+            X509Certificate2 recipient = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "signer.pfx"), "test");
+            byte[] encrypted = (byte[])typeof(EditorMediator).GetMethod("EncryptMsg", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { report, new X509Certificate2Collection(recipient), "a.zip" });
+            EnvelopedCms cms = new EnvelopedCms();
+            cms.Decode(encrypted);
+            Assert.Equal(recipient.SerialNumber, ((X509IssuerSerial)cms.RecipientInfos.Cast<RecipientInfo>().Single().RecipientIdentifier.Value).SerialNumber);
+            cms.Decrypt(new X509Certificate2Collection(recipient));
+            Assert.Equal(report, cms.ContentInfo.Content);
         }
     }
 }
