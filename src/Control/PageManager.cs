@@ -12,12 +12,10 @@ namespace torbetra.Common.Control
     // группа для MetaConrol и MetaGrid. Редакторы хранятся в самой странице.
     public class PageManager
     {
-        readonly IEditorWindow window;
         Report report;
 
         public PageManager(IEditorWindow window)
         {
-            this.window = window;
         }
 
         public event OnStatusPageManagerDelegate OnStatus;
@@ -31,12 +29,7 @@ namespace torbetra.Common.Control
         public void GeneratePage(Page page)
         {
             if (page.EditorPanel != null) return;
-            if (report == null)
-            {
-                Page top = page;
-                while (top.ParentPage != null) top = top.ParentPage;
-                report = top as Report;
-            }
+            if (report == null) report = ReportUtils.ReportOf(page) as Report;
             FlowLayoutPanel panel = NewFlow();
             panel.Dock = DockStyle.Fill;
             panel.AutoScroll = true;

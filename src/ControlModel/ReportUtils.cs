@@ -18,11 +18,19 @@ namespace torbetra.Common.ControlModel
             return pages;
         }
 
+        // Отчёт (верхняя страница), которому принадлежит элемент
+        public static Page ReportOf(BaseControl control)
+        {
+            Page top = control as Page ?? control.ParentPage;
+            while (top.ParentPage != null) top = top.ParentPage;
+            return top;
+        }
+
         // Элемент отчёта по имени; найденные запоминаются в словаре всех объектов
         public static BaseControl GetControlByName(Report report, string name)
         {
             object found;
-            if (!Utils.Utils.dctWorkbook.TryGetValue(name, out found))
+            if (!Utils.Utils.dctWorkbook.TryGetValue(name, out found) || ReportOf((BaseControl)found) != report)
             {
                 BaseControl control = null;
                 DoAction(report.Children, (x) =>

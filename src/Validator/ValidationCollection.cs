@@ -26,7 +26,7 @@ namespace torbetra.Common.Validator
             if (report == null) return errors;
             foreach (Page current in page == null ? ReportUtils.ReportPages : new List<Page> { page })
             {
-                ReportUtils.DoAction(current.Children.Where(c => !(c is Page)).ToList(), (x) =>
+                ReportUtils.DoAction(current.Children, (x) =>
                 {
                     if (x is SimpleEdit && x.IsMandatoryToFill && x.ParentPage == current && string.IsNullOrEmpty(x.Text))
                     {

@@ -29,12 +29,9 @@ namespace Editor.Tests
             return mediator;
         }
 
-        // Не GetControlByName: его словарь общий для всех посредников
         static BaseControl Find(EditorMediator mediator, string name)
         {
-            BaseControl found = null;
-            ReportUtils.DoAction(mediator.Report.Children, (x) => { if (x.Name == name) found = x; });
-            return found;
+            return ReportUtils.GetControlByName(mediator.Report, name);
         }
 
         // Документ, который строит Printing (без диалога выбора файла)

@@ -32,7 +32,6 @@ namespace Editor.Tests
         // Форма уведомления из модели и сообщение банка с записями 1..3 в свежей папке
         static EditorMediator Open(EditorView view, string date, out string message)
         {
-            torbetra.Utils.Utils.dctWorkbook.Clear();
             EditorMediator mediator = new EditorMediator(view, null, "");
             string models = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models");
             Call(mediator, "LoadFile", Path.Combine(models, "УведомлениеОПринятииНепринятииЭС.xml"));

@@ -23,8 +23,6 @@ namespace Editor.Tests
 
         public ReportTests()
         {
-            // Как при каждом новом отчёте в программе
-            torbetra.Utils.Utils.dctWorkbook.Clear();
             mediator = new EditorMediator(view, null, Model);
         }
 
