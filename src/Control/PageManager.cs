@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
@@ -78,7 +79,7 @@ namespace torbetra.Common.Control
             }
         }
 
-        // Таблица заполняется из Data, правки пользователя записываются в Data
+        // Таблица заполняется из Data и показывает её изменения, правки пользователя записываются в Data
         DataGridView NewGrid(BaseGrid grid)
         {
             DataGridView view = new DataGridView
@@ -92,19 +93,55 @@ namespace torbetra.Common.Control
             };
             foreach (SimpleEdit column in grid.Columns) view.Columns.Add(column.Name, column.Caption);
             Fill(view, grid);
-            view.CellValueChanged += (s, e) =>
+            // В Mono щелчок по таблице не передаёт ей клавиатуру
+            view.MouseDown += (s, e) => view.Focus();
+            bool writing = false;
+            DataGridViewCellEventHandler store = (s, e) =>
             {
-                if (e.RowIndex < 0) return;
+                if (writing || e.RowIndex < 0 || view.Rows[e.RowIndex].IsNewRow) return;
+                object value = view.Rows[e.RowIndex].Cells[e.ColumnIndex].Value ?? "";
                 DataRow[] rows = grid.Data.Select();
+                if (e.RowIndex < rows.Length && Convert.ToString(rows[e.RowIndex][e.ColumnIndex]) == Convert.ToString(value)) return;
+                writing = true;
                 DataRow row = e.RowIndex < rows.Length ? rows[e.RowIndex] : grid.Data.Rows.Add();
-                row[e.ColumnIndex] = view.Rows[e.RowIndex].Cells[e.ColumnIndex].Value ?? "";
+                row[e.ColumnIndex] = value;
+                writing = false;
                 if (report != null) report.ReportChange = true;
             };
-            view.UserDeletingRow += (s, e) =>
+            view.CellValueChanged += store;
+            // В Mono значение первой ячейки новой строки появляется только после CellValueChanged
+            view.CellLeave += store;
+            // В Mono удаление строки пользователем не вызывает UserDeletingRow,
+            // а уничтожение таблицы, уже отделённой от родителя, удаляет её строки
+            view.RowsRemoved += (s, e) =>
             {
                 DataRow[] rows = grid.Data.Select();
-                if (e.Row.Index < rows.Length) rows[e.Row.Index].Delete();
+                if (writing || view.Parent == null || e.RowIndex >= rows.Length) return;
+                writing = true;
+                for (int i = e.RowIndex; i < e.RowIndex + e.RowCount && i < rows.Length; i++) rows[i].Delete();
+                writing = false;
                 if (report != null) report.ReportChange = true;
+            };
+            void Show()
+            {
+                if (writing) return;
+                writing = true;
+                Fill(view, grid);
+                writing = false;
+            }
+            DataRowChangeEventHandler changed = (s, e) =>
+            {
+                if (e.Action != DataRowAction.Commit) Show();
+            };
+            DataTableClearEventHandler cleared = (s, e) => Show();
+            grid.Data.RowChanged += changed;
+            grid.Data.RowDeleted += changed;
+            grid.Data.TableCleared += cleared;
+            view.Disposed += (s, e) =>
+            {
+                grid.Data.RowChanged -= changed;
+                grid.Data.RowDeleted -= changed;
+                grid.Data.TableCleared -= cleared;
             };
             return view;
         }
@@ -120,7 +157,7 @@ namespace torbetra.Common.Control
             }
         }
 
-        // Показывает текущие значения модели
+        // Показывает текущие значения полей; таблицы сами следуют за своими Data
         public void RefreshPage(Page page)
         {
             if (page.EditorPanel != null) Refresh(page.EditorPanel);
@@ -131,7 +168,6 @@ namespace torbetra.Common.Control
             foreach (System.Windows.Forms.Control control in parent.Controls)
             {
                 if (control.Tag is SimpleEdit) control.Text = (control.Tag as SimpleEdit).Text;
-                if (control.Tag is BaseGrid) Fill(control as DataGridView, control.Tag as BaseGrid);
                 Refresh(control);
             }
         }

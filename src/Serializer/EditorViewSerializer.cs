@@ -52,7 +52,8 @@ namespace torbetra.Common.Serializer
 
         static Page Read(string file)
         {
-            using (XmlReader reader = XmlReader.Create(new StreamReader(file, config.GetEncoding())))
+            using (StreamReader stream = new StreamReader(file, config.GetEncoding()))
+            using (XmlReader reader = XmlReader.Create(stream))
             {
                 reader.MoveToContent();
                 System.Type type = typeof(Page).Assembly.GetType(typeof(Page).Namespace + "." + reader.LocalName);

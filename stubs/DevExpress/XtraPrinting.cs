@@ -155,6 +155,17 @@ namespace DevExpress.XtraPrinting
             };
             using (PrintPreviewDialog dialog = new PrintPreviewDialog { Document = document, Width = 900, Height = 800 })
             {
+                // Кнопка печати (первая) окна просмотра в Mono ничего не печатает: документ печатается здесь,
+                // на принтер по умолчанию, а не в просмотр, куда его направило окно
+                foreach (ToolBar bar in dialog.Controls.OfType<ToolBar>())
+                {
+                    bar.ButtonClick += (s, e) =>
+                    {
+                        if (e.Button != bar.Buttons[0]) return;
+                        document.PrintController = new StandardPrintController();
+                        document.Print();
+                    };
+                }
                 dialog.ShowDialog();
             }
         }

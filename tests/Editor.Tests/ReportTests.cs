@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using System.Xml;
 using torbetra.Common.ControlModel;
 using torbetra.Common.Mediator;
@@ -117,6 +118,29 @@ namespace Editor.Tests
 
             new EditorViewSerializer().Deserialize(file, page);
             Assert.Equal(new object[] { "Банк", "40702810" }, ((BaseGrid)Control("Таблица_Счета")).Data.Rows[0].ItemArray);
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        }
+
+        // Таблица показанной страницы следует за Data, а ввод в новую строку и удаление строки записывает в Data
+        [Fact]
+        public void PageGridShowsDataAndWritesTypedRowsBack()
+        {
+            Page page = Page("Показатели");
+            typeof(EditorView).GetMethod("ShowPage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { page });
+            view.Show();
+            BaseGrid accounts = (BaseGrid)Control("Таблица_Счета");
+            DataGridView grid = page.EditorPanel.Controls.OfType<DataGridView>().Single(g => g.Tag == accounts);
+            accounts.Data.Rows.Add("Сбербанк", "40702810");
+            Assert.Equal("Сбербанк", grid.Rows[0].Cells[0].Value);
+
+            grid.CurrentCell = grid.Rows[1].Cells[0];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = "ВТБ";
+            grid.CurrentCell = grid.Rows[1].Cells[1];
+            grid.Rows.RemoveAt(0);
+            Assert.Equal("ВТБ", accounts.Data.Select().Single()[0]);
+            page.Remove();
+            Assert.Single(accounts.Data.Select());
         }
 
         [Fact]
