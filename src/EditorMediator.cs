@@ -323,7 +323,6 @@ namespace torbetra.Common.Mediator
                                             err_es_node.ERR_REC.Add(err_rec_node);
                                         }
                                         es_rec_node.ERRORS_ES.Add(err_es_node);
-                                        kvit.RECNO_ES.ES_REC.Add(es_rec_node);
                                     }
                                 }
                             }
@@ -510,7 +509,7 @@ namespace torbetra.Common.Mediator
             open.Filter = @"Файл таблиц(*.xml)|*.xml|Все файлы(*.*)|*.*";
             if (open.ShowDialog() != DialogResult.OK) return;
             // The cut is at the first '.' anywhere in the full path, not only in the file name.
-            _fileName550P = open.FileName.Substring(0, open.FileName.IndexOf('.'));
+            _fileName550P = open.FileName.Split('.')[0];
             string ext = Path.GetExtension(open.FileName).ToLower();
             {
                 try
@@ -749,8 +748,7 @@ namespace torbetra.Common.Mediator
                         //Присваем свойству Report.ModelVersionNumber значение выбранное в диалоге пользователем 
                         report.ModelVersionNumber = sd.SelectedModelVersionNumber;
                     }
-                    // These calls run even if deserialization returned null, and would then throw
-                    // NullReferenceException.
+                    else return;
                     report.InitSouceMetaControlHandler();
                     dependantControls.Init(report);
                     report.InitialDefaultValues();
@@ -1675,7 +1673,7 @@ namespace torbetra.Common.Mediator
             listDataTable.Add("Таблица_Ошибка",
                               listGrid.Where(t => t.Name == "Таблица_Ошибка").Select(t => (t is GridAddedRow) ?
                                   (t as GridAddedRow).Data : null).SingleOrDefault());
-            if (listDataTable.Count != 2)
+            if (listDataTable.Values.Count(t => t != null) != 2)
             {
                 MessageBox.Show("Загружаемый файл не соответствует типу отчета.\n"
                     + "На странице должно быть ДВЕ таблицы!", 
@@ -1751,10 +1749,11 @@ namespace torbetra.Common.Mediator
                     // above.
                     settings.ValidationFlags = XmlSchemaValidationFlags.ProcessInlineSchema;
                     
-                    XmlReader rr = XmlReader.Create(new FileStream(XMLFilePath, FileMode.Open, FileAccess.Read), settings);
+                    XDocument file;
                     // SetLineInfo supplies the line and position numbers used in the error rows
                     // below.
-                    XDocument file = XDocument.Load(rr, LoadOptions.SetLineInfo);
+                    using (XmlReader rr = XmlReader.Create(new FileStream(XMLFilePath, FileMode.Open, FileAccess.Read), settings))
+                        file = XDocument.Load(rr, LoadOptions.SetLineInfo);
                     //ошибки проверки по схеме заносим в таблицу ошибок
                     if (errors.Count > 0)
                     {

@@ -11,6 +11,7 @@ namespace torbetra.Common.Serializer
         public Report Deserialize(XmlTextReader reader, bool newGuid)
         {
             Report report = (Report)new XmlSerializer(typeof(Report)).Deserialize(reader);
+            if (report == null) return null;
             if (newGuid) report.guid = Guid.NewGuid().ToString();
             report.InitSouceMetaControlHandler();
             return report;

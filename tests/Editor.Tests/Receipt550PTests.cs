@@ -76,7 +76,8 @@ namespace Editor.Tests
             }
         }
 
-        // Уведомление о принятии: три записи, ИНН_КПП, настройки получают ИНН и КПП этого запуска
+        // Уведомление о принятии: три записи, ошибка к записи 2 не повторяет её, ИНН_КПП,
+        // настройки получают ИНН и КПП этого запуска
         [Fact]
         public void ReceiptHoldsRecordsAndValidates()
         {
@@ -85,12 +86,14 @@ namespace Editor.Tests
                 string message;
                 EditorMediator mediator = Open(view, Date, out message);
                 Call(mediator, "ImportXMLTableOTKAZ", mediator.Report, message);
+                Table(mediator, "Таблица_Ошибка").Rows.Add("2", "Сумма не указана");
                 string inn = (DateTime.Now.Ticks % 10000000000).ToString("D10");
                 ReportUtils.GetControlByName(mediator.Report, "INNOR").EditValue = inn;
                 ReportUtils.GetControlByName(mediator.Report, "KPPOR").EditValue = "123456789";
                 XDocument kvit = Receipt(mediator);
                 Assert.Equal(inn + "_123456789", kvit.Root.Element("IDNOR").Value);
                 Assert.Equal(new[] { "1", "2", "3" }, kvit.Descendants("IdInfoOR").Select(e => e.Value));
+                Assert.Equal("000003", kvit.Descendants("KOD_ERR").Single().Value);
                 Assert.Equal("14/05/2024", kvit.Root.Element("DATE_ES").Value);
                 Assert.Equal(inn, torbetra.Common.Properties.Settings.Default.INNOR);
             }
