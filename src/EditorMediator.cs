@@ -214,7 +214,6 @@ namespace torbetra.Common.Mediator
         byte[] Serialize550P(Page page)
         {
             if (page == null) return null;
-            EditorView view = this.View as EditorView;
             //Список ошибок, Список причин, которые могут попасть в XML
             DictionaryList reason = Report.MetaData.Dictionarys.Where(d => d.Name == "Ошибки").SingleOrDefault();
             if (reason == null) return null;
@@ -256,7 +255,6 @@ namespace torbetra.Common.Mediator
                 {
                     case "INNOR":
                         kvit.IDNOR = bc.Text;
-                        Object cb = Common.Properties.Settings.Default[bc.Name];
                         Common.Properties.Settings.Default[bc.Name] = bc.Text;
                         break;
                     case "KPPOR":
@@ -264,7 +262,6 @@ namespace torbetra.Common.Mediator
                         // "1234567890" and "123456789" give "1234567890_123456789". This relies on
                         // INNOR coming before KPPOR among the page children.
                         kvit.IDNOR += "_"+bc.Text;
-                        Object cc = Common.Properties.Settings.Default[bc.Name];
                         Common.Properties.Settings.Default[bc.Name] = bc.Text;
                         break;
                     case "ES":
@@ -403,7 +400,7 @@ namespace torbetra.Common.Mediator
             byte[] result = xf.Serialize(kvit, "");
             // Checks the serialized bytes against the XSD. The bytes are returned whatever the
             // check yields.
-            bool b = xf.CheckXSD(result);
+            xf.CheckXSD(result);
             return result;
         }
 
@@ -510,15 +507,13 @@ namespace torbetra.Common.Mediator
             if (open.ShowDialog() != DialogResult.OK) return;
             // The cut is at the first '.' anywhere in the full path, not only in the file name.
             _fileName550P = open.FileName.Split('.')[0];
-            string ext = Path.GetExtension(open.FileName).ToLower();
             {
                 try
                 {
                     ImportXMLTableOTKAZ(model.CurrentPage, open.FileName);
                     MessageBox.Show("Загрузка успешно завершена", "Загрузка таблицы из XML файла", 
                                     MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    string tmp = Path.GetFileNameWithoutExtension(open.FileName);
-                    string[] parts = tmp.Split('_');
+                    string[] parts = Path.GetFileNameWithoutExtension(open.FileName).Split('_');
                     // Takes the first three characters of the last '_'-separated part of the name,
                     // for example "CB_ES550P_12345678_001" gives "001". A shorter last part throws
                     // ArgumentOutOfRangeException, which the generic catch below reports as a load
@@ -1368,8 +1363,6 @@ namespace torbetra.Common.Mediator
         private static byte[] EncryptMsg(byte[]
           msg, X509Certificate2Collection recipientCerts, string FileName)
         {
-            string sessionName = Path.GetFileNameWithoutExtension(FileName);
-
             ContentInfo contentInfo =
               new ContentInfo(msg);
             EnvelopedCms envelopedCms =
@@ -1536,10 +1529,9 @@ namespace torbetra.Common.Mediator
                     SaveFileDialog dialog = new SaveFileDialog();
                     dialog.Filter = "(*.xtdd)|*.xtdd";
                     dialog.Title = "Сохранение отчёта в файл";
-                    var suggestedFileName = fName;
-                    if (!String.IsNullOrEmpty(suggestedFileName))
+                    if (!String.IsNullOrEmpty(fName))
                     {
-                        dialog.FileName = suggestedFileName;
+                        dialog.FileName = fName;
                         dialog.AddExtension = true;
                     }
                     if (dialog.ShowDialog() == DialogResult.OK)
@@ -1683,7 +1675,6 @@ namespace torbetra.Common.Mediator
             //
             ClearTables();
             //
-            string appPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
             List<BaseControl> list = pg.Children;
             ReportUtils.GetControls(list, ref listElements, new List<Type>
                                         {
@@ -1788,8 +1779,7 @@ namespace torbetra.Common.Mediator
                         throw new FormatException(String.Format(string.Format("Ошибка загрузки:\nФайл ({0}) нет поля ДатаСообщения", XMLFilePath),
                             "Загрузка таблиц из XML файла", MessageBoxButtons.OK, MessageBoxIcon.Warning));
                     }
-                    String filedateElement = scf.First().Value;
-                    filedate = filedateElement ?? DateTime.Now.ToShortDateString();
+                    filedate = scf.First().Value ?? DateTime.Now.ToShortDateString();
                     //строки ошибок
                     scf = from e in file.Descendants("НомерЗаписи") select e;
                     if (scf != null)
@@ -1846,8 +1836,7 @@ namespace torbetra.Common.Mediator
                         edit = (SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "DATE_KVIT")).SingleOrDefault();
                         if (edit != null)
                         {
-                            DateTime d=DateTime.Parse(DateTime.Now.ToShortDateString());
-                            edit.EditValue = d;
+                            edit.EditValue = DateTime.Parse(DateTime.Now.ToShortDateString());
                         }
                         else
                         {
@@ -1860,8 +1849,7 @@ namespace torbetra.Common.Mediator
                         edit = (SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "TIME_KVIT")).SingleOrDefault();
                         if (edit != null)
                         {
-                            DateTime d = DateTime.Now;
-                            edit.EditValue = String.Format("{0:HH:mm:ss}", d);
+                            edit.EditValue = String.Format("{0:HH:mm:ss}", DateTime.Now);
                         }
                         else
                         {
@@ -2167,7 +2155,6 @@ namespace torbetra.Common.Mediator
 
                 // Writes the page or report as indented XML with a declaration, in the encoding
                 // from the report's serializer config, then returns the bytes decoded as UTF-8.
-                EditorView editor_view = this.View as EditorView;
                 EditorViewSerializer serializer = new EditorViewSerializer();
                 MemoryStream stream = new MemoryStream();
                 XmlWriterSettings writer_settings = new XmlWriterSettings();
@@ -2176,9 +2163,7 @@ namespace torbetra.Common.Mediator
                 writer_settings.OmitXmlDeclaration = false;                
                 XmlWriter writer = XmlWriter.Create(stream, writer_settings);
                 serializer.Serialize(writer, page, Report.SerialaizerConfig);
-                byte[] result = stream.ToArray();
-                string s = Encoding.UTF8.GetString(result);
-                return s;
+                return Encoding.UTF8.GetString(stream.ToArray());
             }
             else return string.Empty;
         }
