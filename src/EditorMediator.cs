@@ -198,7 +198,7 @@ namespace torbetra.Common.Mediator
                 if (file550P != null)
                 {
                     File.WriteAllBytes(path, file550P);
-                    (View as IEditorWindow).SaveButton.Enabled = false;
+                    window.SaveButton.Enabled = false;
                 }
             }
             catch (XmlSchemaValidationException sve)
@@ -481,7 +481,7 @@ namespace torbetra.Common.Mediator
                     {
                         File.WriteAllText(dialog.FileName, SerializeReport(model.CurrentPage));
                         Report.EditorSave = true;
-                        (View as IEditorWindow).SaveButton.Enabled = false;
+                        window.SaveButton.Enabled = false;
                         Report_FileName = dialog.FileName;
                     }
                     catch (Exception err)
@@ -637,9 +637,9 @@ namespace torbetra.Common.Mediator
                 //чистим коллекцию страниц
                 ReportUtils.ReportPages.Clear();
                 //чистим активную страницу
-                (View as IEditorWindow).DisposeCurrentPage();
+                window.DisposeCurrentPage();
                 //чиним кнопки и меню
-                (View as IEditorWindow).ReInit();
+                window.ReInit();
                 //чистим сетку зависимых элементов
                 dependantControls.Init(Report);
                 // Report stays null until deserialization succeeds. A failed load leaves the
@@ -660,8 +660,8 @@ namespace torbetra.Common.Mediator
                 //имя отчета в заголовок окна
                 Editor_Title();
                 //починить Меню
-                (View as IEditorWindow).ReInit();
-                (View as IEditorWindow).SaveButton.Enabled = false;
+                window.ReInit();
+                window.SaveButton.Enabled = false;
                 this.View.Report = Report;
                 // The handler is attached after ReportChange is reset, so loading itself does not
                 // enable Save.
@@ -681,11 +681,11 @@ namespace torbetra.Common.Mediator
                     }
                 }
                 //Показываем 1-ю страницу
-                (View as IEditorWindow).ShowFirstPage();
+                window.ShowFirstPage();
                 if (Report.Name == "УведомлениеОПринятииНепринятииЭС")
                 {
-                    (View as IEditorWindow).LoadTableOTKAZButton.Enabled = true;
-                    (View as IEditorWindow).SaveConvertedTableOTKAZButton.Enabled = true;
+                    window.LoadTableOTKAZButton.Enabled = true;
+                    window.SaveConvertedTableOTKAZButton.Enabled = true;
                 }
             }
             // Forces collection so the large object graph of the old report is released right
@@ -748,22 +748,22 @@ namespace torbetra.Common.Mediator
                     dependantControls.Init(report);
                     report.InitialDefaultValues();
                     printer = new Printing(this);
-                    (View as IEditorWindow).ReInit();
+                    window.ReInit();
                     report.ReportChange = false;
                     Report = report;
                     this.View.Report = report;
                     Report.Report_Change += new EventHandler(v_Report_Change);
-                    (View as IEditorWindow).ShowFirstPage();
+                    window.ShowFirstPage();
                     Editor_Title();
-                    (View as IEditorWindow).SaveButton.Enabled = false;
-                    (View as IEditorWindow).ValidateButton.Enabled = true;
+                    window.SaveButton.Enabled = false;
+                    window.ValidateButton.Enabled = true;
                     // An empty file name together with EditorSave makes the first Save write to
                     // the models folder. Without EditorSave, Save asks for a path.
                     Report_FileName = "";
                     if (report.Name == "УведомлениеОПринятииНепринятииЭС")
                     {
-                        (View as IEditorWindow).LoadTableOTKAZButton.Enabled = true;
-                        (View as IEditorWindow).SaveConvertedTableOTKAZButton.Enabled = true;
+                        window.LoadTableOTKAZButton.Enabled = true;
+                        window.SaveConvertedTableOTKAZButton.Enabled = true;
                     }
                     RefreshFilePanelVisibility();
                 }
@@ -774,7 +774,7 @@ namespace torbetra.Common.Mediator
         {
             if (Report != null)
             {
-                (View as IEditorWindow).Title = (View as IEditorWindow).title + @" - " + Report.Caption;
+                window.Title = window.title + @" - " + Report.Caption;
             }
         }
 
@@ -858,11 +858,11 @@ namespace torbetra.Common.Mediator
             lv.Items.Clear();
             if (Report.File.Count > 0)
             {
-                (View as IEditorWindow).PanelFile.Visible = true;
+                window.PanelFile.Visible = true;
                 // A splitter position of 1 means the file panel is collapsed, and it is reopened
                 // to 80 pixels.
-                if ((View as IEditorWindow).splitterControl.SplitterPosition == 1) (View as IEditorWindow).splitterControl.SplitterPosition = 80;
-                (View as IEditorWindow).splitterControl.FixedPanel = DevExpress.XtraEditors.SplitFixedPanel.None;
+                if (window.splitterControl.SplitterPosition == 1) window.splitterControl.SplitterPosition = 80;
+                window.splitterControl.FixedPanel = DevExpress.XtraEditors.SplitFixedPanel.None;
                 foreach (FileList item in Report.File)
                 {
                     // List items are added in Report.File order. SaveOpen_File and delete rely on
@@ -876,13 +876,13 @@ namespace torbetra.Common.Mediator
 
                 lv.Dock = DockStyle.Left;
                 lv.Width = 1050;
-                (View as IEditorWindow).PanelFile.Controls.Add(lv);
+                window.PanelFile.Controls.Add(lv);
             }
             else
             {
-                (View as IEditorWindow).PanelFile.Visible = false;
-                (View as IEditorWindow).splitterControl.SplitterPosition = 1;
-                (View as IEditorWindow).splitterControl.FixedPanel = DevExpress.XtraEditors.SplitFixedPanel.Panel1;
+                window.PanelFile.Visible = false;
+                window.splitterControl.SplitterPosition = 1;
+                window.splitterControl.FixedPanel = DevExpress.XtraEditors.SplitFixedPanel.Panel1;
             }
         }
 
@@ -933,8 +933,8 @@ namespace torbetra.Common.Mediator
                         System.IO.Directory.CreateDirectory(tempPath);
                     try
                     {
-                        string FileName = GetAttachmentPath(tempPath, Report.File[lv.SelectedItems[0].Index].Name.ToString());
-                        byte[] byteArray = System.Convert.FromBase64String(Report.File[lv.SelectedItems[0].Index].Data.ToString());
+                        string FileName = GetAttachmentPath(tempPath, Report.File[lv.SelectedItems[0].Index].Name);
+                        byte[] byteArray = System.Convert.FromBase64String(Report.File[lv.SelectedItems[0].Index].Data);
                         FileStream fs = new FileStream(FileName, FileMode.Create, FileAccess.Write, FileShare.None);
                         fs.Write(byteArray, 0, byteArray.Length);
                         fs.Close();
@@ -967,7 +967,7 @@ namespace torbetra.Common.Mediator
                     {
                         try
                         {
-                            byte[] byteArray = System.Convert.FromBase64String(sf.Data.ToString());
+                            byte[] byteArray = System.Convert.FromBase64String(sf.Data);
                             FileStream fs = new FileStream(GetAttachmentPath(fbd.SelectedPath, fname), FileMode.Create, FileAccess.Write, FileShare.None);
                             fs.Write(byteArray, 0, byteArray.Length);
                             fs.Close();
@@ -1025,7 +1025,7 @@ namespace torbetra.Common.Mediator
 
         void v_Report_Change(object sender, EventArgs e)
         {
-            (View as IEditorWindow).SaveButton.Enabled = Report.ReportChange;
+            window.SaveButton.Enabled = Report.ReportChange;
         }
 
         void v_OrganizationData(object sender, EventArgs e)
@@ -1430,15 +1430,15 @@ namespace torbetra.Common.Mediator
         {
             if (Report.AttachFile)
             {
-                (View as IEditorWindow).AttachFileButton.Visibility = DevExpress.XtraBars.BarItemVisibility.Always;
+                window.AttachFileButton.Visibility = DevExpress.XtraBars.BarItemVisibility.Always;
                 RefreshFileList();
             }
             else
             {
-                (View as IEditorWindow).AttachFileButton.Visibility = DevExpress.XtraBars.BarItemVisibility.Never;
-                (View as IEditorWindow).PanelFile.Visible = false;
-                (View as IEditorWindow).splitterControl.SplitterPosition = 1;
-                (View as IEditorWindow).splitterControl.FixedPanel = DevExpress.XtraEditors.SplitFixedPanel.Panel1;
+                window.AttachFileButton.Visibility = DevExpress.XtraBars.BarItemVisibility.Never;
+                window.PanelFile.Visible = false;
+                window.splitterControl.SplitterPosition = 1;
+                window.splitterControl.FixedPanel = DevExpress.XtraEditors.SplitFixedPanel.Panel1;
             }
         }
 
@@ -1479,7 +1479,7 @@ namespace torbetra.Common.Mediator
                     {
                         File.WriteAllText(dialog.FileName, SerializeReport());
                         Report.EditorSave = true;
-                        (View as IEditorWindow).SaveButton.Enabled = false;
+                        window.SaveButton.Enabled = false;
                         Report_FileName = dialog.FileName;
                         Report.ReportChange = false;
                     }
@@ -1521,7 +1521,7 @@ namespace torbetra.Common.Mediator
 
                     // This branch has no try/catch, so a write failure propagates to the caller.
                     File.WriteAllText(fName, SerializeReport());
-                    (View as IEditorWindow).SaveButton.Enabled = false;
+                    window.SaveButton.Enabled = false;
                     Report.ReportChange = false;
                 }
                 else
@@ -1540,7 +1540,7 @@ namespace torbetra.Common.Mediator
                         {
                             File.WriteAllText(dialog.FileName, SerializeReport());
                             Report.EditorSave = true;
-                            (View as IEditorWindow).SaveButton.Enabled = false;
+                            window.SaveButton.Enabled = false;
                             Report_FileName = dialog.FileName;
                             Report.ReportChange = false;
                         }
@@ -1683,10 +1683,10 @@ namespace torbetra.Common.Mediator
             //формируем объекты статусной строки
             var query = (from t in listElements
                          where (t is SimpleEdit)
-                         && (((t as SimpleEdit).Name == "ES") ||
-                         ((t as SimpleEdit).Name == "SIZE_ES") ||
-                         ((t as SimpleEdit).Name == "DATE_ES") ||
-                         ((t as SimpleEdit).Name == "DATE_KVIT"))
+                         && ((t.Name == "ES") ||
+                         (t.Name == "SIZE_ES") ||
+                         (t.Name == "DATE_ES") ||
+                         (t.Name == "DATE_KVIT"))
                          select t as SimpleEdit).Distinct();
             foreach (var q in query)
             {
@@ -1803,7 +1803,7 @@ namespace torbetra.Common.Mediator
                                         {
                                          typeof(SimpleEdit)
                                         });
-                        SimpleEdit edit = (SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "REZ_ES")).SingleOrDefault();
+                        SimpleEdit edit = (SimpleEdit)listElements.Where(t => t.Name == "REZ_ES").SingleOrDefault();
                         if (edit != null)
                         {
                             edit.EditValue = rows_cnt.ToString();
@@ -1817,7 +1817,7 @@ namespace torbetra.Common.Mediator
                                 , rows_cnt),
                                 "Загрузка таблиц из XML файла", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
-                        edit = (SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "DATE_ES")).SingleOrDefault();
+                        edit = (SimpleEdit)listElements.Where(t => t.Name == "DATE_ES").SingleOrDefault();
                         if (edit != null)
                         {
                             // The message date text from the file must parse as a date in the
@@ -1833,7 +1833,7 @@ namespace torbetra.Common.Mediator
                                 ,
                                 "Загрузка таблиц из XML файла", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
-                        edit = (SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "DATE_KVIT")).SingleOrDefault();
+                        edit = (SimpleEdit)listElements.Where(t => t.Name == "DATE_KVIT").SingleOrDefault();
                         if (edit != null)
                         {
                             edit.EditValue = DateTime.Parse(DateTime.Now.ToShortDateString());
@@ -1846,7 +1846,7 @@ namespace torbetra.Common.Mediator
                                 ,
                                 "Загрузка таблиц из XML файла", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
-                        edit = (SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "TIME_KVIT")).SingleOrDefault();
+                        edit = (SimpleEdit)listElements.Where(t => t.Name == "TIME_KVIT").SingleOrDefault();
                         if (edit != null)
                         {
                             edit.EditValue = String.Format("{0:HH:mm:ss}", DateTime.Now);
@@ -1859,7 +1859,7 @@ namespace torbetra.Common.Mediator
                                 ,
                                 "Загрузка таблиц из XML файла", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
-                        edit = (SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "TEL_OPER")).SingleOrDefault();
+                        edit = (SimpleEdit)listElements.Where(t => t.Name == "TEL_OPER").SingleOrDefault();
                         if (edit != null && String.IsNullOrEmpty(edit.Text))
                         {
                             edit.EditValue = users_tel.Trim();
@@ -1876,7 +1876,7 @@ namespace torbetra.Common.Mediator
                 {
                     se.EditValue = String.Format(@"{0:dd\/MM\/yyyy}", DateTime.Now);
                 };
-                se=(SimpleEdit)listElements.Where(t => ((t as SimpleEdit).Name == "REZ_ES")).SingleOrDefault();
+                se=(SimpleEdit)listElements.Where(t => t.Name == "REZ_ES").SingleOrDefault();
                 if (se != null)
                 {
                     se.EditValue = 0;
@@ -2032,7 +2032,7 @@ namespace torbetra.Common.Mediator
                             BaseControl bs = bcList.Where(t => t.Name == tablename).SingleOrDefault();
                             if (bs != null)
                             {
-                                dt = ((bs as BaseGrid).Data as DataTable);
+                                dt = (bs as BaseGrid).Data;
                                 dt.Clear();
                                 dt.AcceptChanges();
                             }
@@ -2170,7 +2170,7 @@ namespace torbetra.Common.Mediator
 
         public void SetAnketaStatus(string StatusText, int StatusID)
         {
-            (View as IEditorWindow).SetStatus(StatusText, StatusID);
+            window.SetStatus(StatusText, StatusID);
         }
 
         /// <summary>
