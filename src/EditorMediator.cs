@@ -308,10 +308,10 @@ namespace torbetra.Common.Mediator
                                         // "Ошибки" dictionary. A non-numeric value throws
                                         // FormatException, and an index outside the dictionary
                                         // throws ArgumentOutOfRangeException.
-                                        String reason1 = reason.Items[Int32.Parse(row_errors[0].ToString())].Description;
+                                        String reasonDescription = reason.Items[Int32.Parse(row_errors[0].ToString())].Description;
                                         //Парсим Объект ошибки. На выходе два объекта строки - 1. КОД ошибки 2 тоже описание ошибки
                                         Regex reg = new Regex(@"^(?<code>\d{6})\s*-\s*(?<description>.*)$",RegexOptions.IgnoreCase);
-                                        Match match = reg.Match(reason1);
+                                        Match match = reg.Match(reasonDescription);
                                         if(match.Success)
                                         {
                                             err_rec_node.NAM_ERR = descr;
@@ -343,10 +343,10 @@ namespace torbetra.Common.Mediator
                                     // Here the error table stores a one-based error number, so 1
                                     // selects dictionary item 0. A value of 0 or one past the end
                                     // throws.
-                                    string reason1 = reason.Items[Int32.Parse(row_table_errors[0].ToString()) - 1].Description;
+                                    string reasonDescription = reason.Items[Int32.Parse(row_table_errors[0].ToString()) - 1].Description;
                                     //Парсим Объект ошибки. На выходе два объекта строки - 1. КОД ошибки 2 тоже описание ошибки
                                     Regex reg = new Regex(@"^(?<code>\d{6})\s*-\s*(?<description>.*)$", RegexOptions.IgnoreCase);
-                                    Match match = reg.Match(reason1);
+                                    Match match = reg.Match(reasonDescription);
                                     if (match.Success)
                                     {
                                         err_rec_node.NAM_ERR = descr;
@@ -548,7 +548,7 @@ namespace torbetra.Common.Mediator
             {
                 try
                 {
-                    ImportXMLCSV(model.CurrentPage, open.FileName);
+                    ImportTablesCSV(model.CurrentPage, open.FileName);
                     MessageBox.Show("Загрузка таблиц успешно завершена", "Загрузка таблиц страницы из CSV файла", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 catch (Exception ex)
@@ -570,7 +570,7 @@ namespace torbetra.Common.Mediator
             if (save.ShowDialog() != DialogResult.OK) return;
             try
             {
-                ExportXMLCSV(model.CurrentPage, save.FileName);
+                ExportTablesCSV(model.CurrentPage, save.FileName);
                 MessageBox.Show("Выгрузка успешно завершена в файл\n" + save.FileName, "Выгрузка таблиц страницы в CSV файл", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
@@ -712,14 +712,14 @@ namespace torbetra.Common.Mediator
 
         void v_AboutProgram(object sender, EventArgs e)
         {
-            AboutProgram g = new AboutProgram();
-            g.ShowDialog();
+            AboutProgram form = new AboutProgram();
+            form.ShowDialog();
         }
 
         void v_HelpForm(object sender, EventArgs e)
         {
-            HelpForm g = new HelpForm();
-            g.ShowDialog();
+            HelpForm form = new HelpForm();
+            form.ShowDialog();
         }
 
         void v_CreateNew(object sender, EventArgs e)
@@ -780,7 +780,7 @@ namespace torbetra.Common.Mediator
 
         void v_AttachFile(object sender, EventArgs e)
         {
-            string[] tabFiles = new string[] {
+            string[] allowedExtensions = new string[] {
                 ".txt",
                 ".doc",".docx",
                 ".xls",".xlsx",
@@ -801,7 +801,7 @@ namespace torbetra.Common.Mediator
             {
                 // The extension is compared in lower case against the allowed list, so ".PDF" is
                 // accepted.
-                var check=from item in tabFiles where item==Path.GetExtension(ofd.FileName.ToLower()) select ofd.FileName;
+                var check=from item in allowedExtensions where item==Path.GetExtension(ofd.FileName.ToLower()) select ofd.FileName;
                 if (check.Count () == 0)
                 {
                     MessageBox.Show("Файлы с подобным расширением прикреплять не разрешается\n" + ofd.FileName, "Прикрепление файлов к отчету", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1030,8 +1030,8 @@ namespace torbetra.Common.Mediator
 
         void v_OrganizationData(object sender, EventArgs e)
         {
-            Organization g = new Organization();
-            if (g.ShowDialog()==DialogResult.OK)
+            Organization form = new Organization();
+            if (form.ShowDialog()==DialogResult.OK)
             {
 
             }
@@ -1743,8 +1743,8 @@ namespace torbetra.Common.Mediator
                     XDocument file;
                     // SetLineInfo supplies the line and position numbers used in the error rows
                     // below.
-                    using (XmlReader rr = XmlReader.Create(new FileStream(XMLFilePath, FileMode.Open, FileAccess.Read), settings))
-                        file = XDocument.Load(rr, LoadOptions.SetLineInfo);
+                    using (XmlReader reader = XmlReader.Create(new FileStream(XMLFilePath, FileMode.Open, FileAccess.Read), settings))
+                        file = XDocument.Load(reader, LoadOptions.SetLineInfo);
                     //ошибки проверки по схеме заносим в таблицу ошибок
                     if (errors.Count > 0)
                     {
@@ -1765,31 +1765,31 @@ namespace torbetra.Common.Mediator
                     // The root content must contain СообщОтказ_115ФЗ. The inner String.Format only
                     // receives extra arguments, so the exception text is just the first formatted
                     // string.
-                    var scf = from e in file.Descendants("СообщОтказ_115ФЗ") select e;
-                    if (scf == null || scf.Count () == 0)
+                    var elements = from e in file.Descendants("СообщОтказ_115ФЗ") select e;
+                    if (elements == null || elements.Count () == 0)
                     {
                         throw new IOException(String.Format(string.Format("Ошибка загрузки:\nФайл ({0}) ДОЛЖЕН БЫТЬ СообщОтказ_115ФЗ", XMLFilePath),
                             "Загрузка таблиц из XML файла", MessageBoxButtons.OK, MessageBoxIcon.Warning));
                     }
                     string filedate = "";
                     string users_tel = "";
-                    scf = (from e in file.Descendants("ДатаСообщения") select e);
-                    if (scf == null || scf.Count () == 0)
+                    elements = (from e in file.Descendants("ДатаСообщения") select e);
+                    if (elements == null || elements.Count () == 0)
                     {
                         throw new FormatException(String.Format(string.Format("Ошибка загрузки:\nФайл ({0}) нет поля ДатаСообщения", XMLFilePath),
                             "Загрузка таблиц из XML файла", MessageBoxButtons.OK, MessageBoxIcon.Warning));
                     }
-                    filedate = scf.First().Value ?? DateTime.Now.ToShortDateString();
+                    filedate = elements.First().Value ?? DateTime.Now.ToShortDateString();
                     //строки ошибок
-                    scf = from e in file.Descendants("НомерЗаписи") select e;
-                    if (scf != null)
+                    elements = from e in file.Descendants("НомерЗаписи") select e;
+                    if (elements != null)
                     {
                         Int32 rows_cnt = 0;
                         DataTable dt = listDataTable["ERRORS_ES"];
-                        foreach (XElement element1 in scf)
+                        foreach (XElement element in elements)
                         {
                             DataRow dr = dt.NewRow();
-                            dr["Кол1_ИдентЗаписи"] = element1.Value;
+                            dr["Кол1_ИдентЗаписи"] = element.Value;
                             //дефолт - перезаписывается
                             dr["Кол2_Результат"] = 0;
                             dt.Rows.Add(dr);
@@ -1921,22 +1921,22 @@ namespace torbetra.Common.Mediator
             List<String> l = new List<String>();
             if (el.GetSchemaInfo().Validity != XmlSchemaValidity.Valid)
             {
-                string foo = el.AncestorsAndSelf().InDocumentOrder().Aggregate("", (s, i) => s + "/" + i.Name.ToString());
-                Console.WriteLine("Неверный элемент {0}", foo);
-                l.Add (foo);
+                string path = el.AncestorsAndSelf().InDocumentOrder().Aggregate("", (s, i) => s + "/" + i.Name.ToString());
+                Console.WriteLine("Неверный элемент {0}", path);
+                l.Add (path);
             }
             foreach (XAttribute attr in el.Attributes())
             {
                 if (attr.GetSchemaInfo().Validity != XmlSchemaValidity.Valid)
                 {
-                    string foo = attr.Parent.AncestorsAndSelf().InDocumentOrder().Aggregate("", (s, i) => s + "/" + i.Name.ToString()) + "/@" + attr.Name.ToString();
-                    Console.WriteLine("Invalid Attribute {0}", foo);
-                    l.Add (foo);
+                    string path = attr.Parent.AncestorsAndSelf().InDocumentOrder().Aggregate("", (s, i) => s + "/" + i.Name.ToString()) + "/@" + attr.Name.ToString();
+                    Console.WriteLine("Invalid Attribute {0}", path);
+                    l.Add (path);
                 }
             }
-            foreach( XElement el1 in el.Elements() ) 
+            foreach( XElement child in el.Elements() ) 
             {
-                l.AddRange(DumpInvalidNodes (el1));
+                l.AddRange(DumpInvalidNodes (child));
             }
             return l;
         }
@@ -1947,9 +1947,9 @@ namespace torbetra.Common.Mediator
         /// </summary>
         String statustext = "";
 
-        void ImportXMLCSV(Page pg, string CSVFilePath)
+        void ImportTablesCSV(Page pg, string CSVFilePath)
         {
-            // The CSV files are read and written in code page 1251, matching ExportXMLCSV.
+            // The CSV files are read and written in code page 1251, matching ExportTablesCSV.
             using (sr = new StreamReader(CSVFilePath, System.Text.Encoding.GetEncoding(1251)))
             {
                 string s = "";
@@ -2003,8 +2003,8 @@ namespace torbetra.Common.Mediator
                         // has been selected.
                         if (s.ToUpper().StartsWith("CDATA"))
                         {
-                            List<string> m = (s.Split(';').Skip(1).ToList());
-                            if ((m != null )&& (dt != null))
+                            List<string> values = (s.Split(';').Skip(1).ToList());
+                            if ((values != null )&& (dt != null))
                             {
                                 DataRow dr = dt.NewRow();
                                 for (int col = 0; col < dt.Columns.Count; col++)
@@ -2014,7 +2014,7 @@ namespace torbetra.Common.Mediator
                                         // Values are assigned by position. Missing or
                                         // unconvertible cells are skipped silently and stay at the
                                         // column default.
-                                        dr[col] = m[col];
+                                        dr[col] = values[col];
                                     }
                                     catch { }
                                 }
@@ -2044,7 +2044,7 @@ namespace torbetra.Common.Mediator
             }
         }
 
-        void ExportXMLCSV(Page pg, string CSVFilePath)
+        void ExportTablesCSV(Page pg, string CSVFilePath)
         {
             // sw is a field because ExportTable writes to it recursively. It is valid only inside
             // this using block.
@@ -2078,26 +2078,26 @@ namespace torbetra.Common.Mediator
                 }
                 else if (bc is Grid)
                 {
-                    Grid DataGridPage = bc as Grid;
+                    Grid grid = bc as Grid;
                     // Grids with no rows are left out of the file. Grids whose name contains
                     // "Заголовок" are header grids and are never exported.
-                    if (DataGridPage.Data.Rows.Count == 0)
+                    if (grid.Data.Rows.Count == 0)
                     {
                         continue;
                     }
                     //skip Headers
-                    if (DataGridPage.Name.Contains("Заголовок"))
+                    if (grid.Name.Contains("Заголовок"))
                     {
                         continue;
                     }
                     //
-                    sw.WriteLine(string.Format(@"Таблица;{0};{1};{2}", DataGridPage.Name, DataGridPage.Data.Rows.Count, DataGridPage.Data.Columns.Count));
-                    for (int i = 0; i < DataGridPage.Data.Rows.Count; i++)
+                    sw.WriteLine(string.Format(@"Таблица;{0};{1};{2}", grid.Name, grid.Data.Rows.Count, grid.Data.Columns.Count));
+                    for (int i = 0; i < grid.Data.Rows.Count; i++)
                     {
                         string s = "CDATA;";
-                        for (int j = 0; j < DataGridPage.Columns.Count; j++)
+                        for (int j = 0; j < grid.Columns.Count; j++)
                         {
-                            s += DataGridPage.Data.Rows[i][j] + ";";
+                            s += grid.Data.Rows[i][j] + ";";
                         }
                         // Trim removes every trailing ';', which also drops empty values at the
                         // end of a row. For example, the values "a", "" and "" give "CDATA;a". On
@@ -2108,18 +2108,18 @@ namespace torbetra.Common.Mediator
                 }
                     else if (bc is GridAddedRow)
                 {
-                    GridAddedRow DataGridPage = bc as GridAddedRow;
+                    GridAddedRow grid = bc as GridAddedRow;
                     // An empty added-row grid still gets its "Таблица" line plus a column map such
                     // as "CDATA;1:Кол1;2:Кол2", so the file shows the expected layout. Importing
                     // it loads that map as a data row.
-                    if (DataGridPage.Data.Rows.Count == 0)
+                    if (grid.Data.Rows.Count == 0)
                     {
-                        sw.WriteLine(string.Format(@"Таблица;{0};{1};{2}", DataGridPage.Name, DataGridPage.Data.Rows.Count, DataGridPage.Data.Columns.Count));
+                        sw.WriteLine(string.Format(@"Таблица;{0};{1};{2}", grid.Name, grid.Data.Rows.Count, grid.Data.Columns.Count));
                         //
                         string s = "CDATA;";
-                        for (int j = 0; j < DataGridPage.Columns.Count; j++)
+                        for (int j = 0; j < grid.Columns.Count; j++)
                         {
-                            s += String.Format("{0}:{1};", j + 1, DataGridPage.Columns[j].Name);
+                            s += String.Format("{0}:{1};", j + 1, grid.Columns[j].Name);
                         }
                         s = s.Trim(';');
                         sw.WriteLine(s);
@@ -2127,13 +2127,13 @@ namespace torbetra.Common.Mediator
                     }
                     else
                     {
-                        sw.WriteLine(string.Format(@"Таблица;{0};{1};{2}", DataGridPage.Name, DataGridPage.Data.Rows.Count, DataGridPage.Data.Columns.Count));
-                        for (int i = 0; i < DataGridPage.Data.Rows.Count; i++)
+                        sw.WriteLine(string.Format(@"Таблица;{0};{1};{2}", grid.Name, grid.Data.Rows.Count, grid.Data.Columns.Count));
+                        for (int i = 0; i < grid.Data.Rows.Count; i++)
                         {
                             string s = "CDATA;";
-                            for (int j = 0; j < DataGridPage.Columns.Count; j++)
+                            for (int j = 0; j < grid.Columns.Count; j++)
                             {
-                                s += DataGridPage.Data.Rows[i][j] + ";";
+                                s += grid.Data.Rows[i][j] + ";";
                             }
                             s = s.Trim(';');
                             sw.WriteLine(s);
@@ -2174,7 +2174,7 @@ namespace torbetra.Common.Mediator
         }
 
         /// <summary>
-        /// Writer shared by ExportXMLCSV and ExportTable for one export.
+        /// Writer shared by ExportTablesCSV and ExportTable for one export.
         /// </summary>
         StreamWriter sw = null;
 

@@ -149,12 +149,12 @@ namespace Editor.Tests
             Page page = Page("Показатели");
             ((BaseGrid)Control("Таблица_Показатели")).Data.Rows[0][1] = "100";
             ((BaseGrid)Control("Таблица_Счета")).Data.Rows.Add("Сбербанк", "40702810");
-            Call("ExportXMLCSV", page, file);
+            Call("ExportTablesCSV", page, file);
             Assert.Equal(new[] { "Страница;Показатели", "Таблица;Таблица_Показатели;2;2", "CDATA;;100", "CDATA",
                 "Таблица;Таблица_Счета;1;2", "CDATA;Сбербанк;40702810" }, File.ReadAllLines(file, Encoding.GetEncoding(1251)));
 
             ((BaseGrid)Control("Таблица_Счета")).Data.Clear();
-            Call("ImportXMLCSV", page, file);
+            Call("ImportTablesCSV", page, file);
             Assert.Equal(new object[] { "Сбербанк", "40702810" }, ((BaseGrid)Control("Таблица_Счета")).Data.Rows[0].ItemArray);
         }
 
