@@ -158,7 +158,7 @@ namespace torbetra.Common.ControlModel
                         rows[i].Cells = data.Columns.Cast<DataColumn>()
                             .Select(c => new SimpleEdit { Name = c.ColumnName, EditValue = Convert.ToString(current[i][c]) }).ToList();
                     }
-                    rows.RemoveRange(current.Length, rows.Count - current.Length);
+                    return rows.Take(current.Length).ToList();
                 }
                 return rows;
             }

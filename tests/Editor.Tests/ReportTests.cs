@@ -119,6 +119,11 @@ namespace Editor.Tests
             new EditorViewSerializer().Deserialize(file, page);
             Assert.Equal(new object[] { "Банк", "40702810" }, ((BaseGrid)Control("Таблица_Счета")).Data.Rows[0].ItemArray);
             using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+
+            // Показанная страница перерисовывается после каждой загруженной строки; подписи строк модели остаются
+            typeof(EditorView).GetMethod("ShowPage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { page });
+            new EditorViewSerializer().Deserialize(file, page);
+            Assert.Equal("Численность", ((Grid)Control("Таблица_Показатели")).Rows[1].Caption);
         }
 
         // Таблица показанной страницы следует за Data, а ввод в новую строку и удаление строки записывает в Data
